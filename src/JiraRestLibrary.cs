@@ -323,13 +323,13 @@ namespace JiraRestLibrary
             Console.WriteLine("Adding attachment for Issue : " + issueKey);
 
             // m_IssueRestURL already ends with "/", so issue ABC-123 gives
-            // ".../issue//ABC-123/attachments".
-            string requestUrl = string.Format("{0}/{1}/attachments", m_IssueRestURL, issueKey);
+            // ".../issue/ABC-123/attachments".
+            string requestUrl = string.Format("{0}{1}/attachments", m_IssueRestURL, issueKey);
             // A fresh GUID-based boundary makes it unlikely the separator appears inside file
             // data.
             string boundary = string.Format("----------{0:N}", Guid.NewGuid());
             MemoryStream memoryStream = new MemoryStream();
-            StreamWriter streamWriter = new StreamWriter(memoryStream);
+            StreamWriter streamWriter = new StreamWriter(memoryStream) { NewLine = "\r\n" };
 
             Console.WriteLine("Writting SteamWriter");
             foreach (Attachment file in attachments)
