@@ -72,10 +72,10 @@ namespace JiraRestLibrary
                 FileName = Path.GetFileName(_path);
                 // FileShare.ReadWrite allows reading a file that another process still has open
                 // for writing. The whole file is loaded into Data at construction.
-                Stream ss = File.Open(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                Data = new byte[ss.Length];
-                ss.Read(Data, 0, Data.Length);
-                ss.Close();
+                Stream fileStream = File.Open(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                Data = new byte[fileStream.Length];
+                fileStream.Read(Data, 0, Data.Length);
+                fileStream.Close();
             }
         }
         #endregion
@@ -260,7 +260,7 @@ namespace JiraRestLibrary
                                             }
                                         }";
 
-                HttpWebResponse rrp = null;
+                HttpWebResponse response = null;
                 // Each call builds a new request, because an HttpWebRequest can be sent only once.
                 HttpWebRequest req = WebRequest.Create(m_IssueRestURL) as HttpWebRequest; ;
                 req.Method = "POST";
@@ -276,12 +276,12 @@ namespace JiraRestLibrary
                 }
 
                 string retval = string.Empty;
-                using (rrp = req.GetResponse() as HttpWebResponse)
+                using (response = req.GetResponse() as HttpWebResponse)
                 {
-                    if (rrp.StatusCode == HttpStatusCode.Created)
+                    if (response.StatusCode == HttpStatusCode.Created)
                     {
-                        string result = new StreamReader(rrp.GetResponseStream()).ReadToEnd();
-                        Console.WriteLine("The server returned '{0}'\n{1}", rrp.StatusCode, result);
+                        string result = new StreamReader(response.GetResponseStream()).ReadToEnd();
+                        Console.WriteLine("The server returned '{0}'\n{1}", response.StatusCode, result);
 
                         // extract the new issue's key from the rest call response
                         int startIndex = result.IndexOf(m_ProjectKey);
@@ -297,7 +297,7 @@ namespace JiraRestLibrary
                     else
                     {
                         // Reached only for non-error statuses other than 201 Created.
-                        retval = "Error returned from Server:" + rrp.StatusCode.ToString() + " Status Description : " + rrp.StatusDescription;
+                        retval = "Error returned from Server:" + response.StatusCode.ToString() + " Status Description : " + response.StatusDescription;
                     }
                 }
                 req.Abort();
@@ -363,10 +363,10 @@ namespace JiraRestLibrary
             // before sending.
             request.ContentLength = memoryStream.Length;
             Console.WriteLine("Get Stream Request");
-            using (Stream requestStrem = request.GetRequestStream())
+            using (Stream requestStream = request.GetRequestStream())
             {
-                memoryStream.WriteTo(requestStrem);
-                requestStrem.Close();
+                memoryStream.WriteTo(requestStream);
+                requestStream.Close();
             }
             Console.WriteLine("Sending HTTPWebResponse");
 
