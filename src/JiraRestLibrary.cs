@@ -260,9 +260,8 @@ namespace JiraRestLibrary
                                             }
                                         }";
 
-                HttpWebResponse response = null;
                 // Each call builds a new request, because an HttpWebRequest can be sent only once.
-                HttpWebRequest req = WebRequest.Create(m_IssueRestURL) as HttpWebRequest; ;
+                HttpWebRequest req = WebRequest.Create(m_IssueRestURL) as HttpWebRequest;
                 req.Method = "POST";
                 req.Accept = "application/json";
                 req.ContentType = "application/json";
@@ -276,7 +275,7 @@ namespace JiraRestLibrary
                 }
 
                 string retval = string.Empty;
-                using (response = req.GetResponse() as HttpWebResponse)
+                using (HttpWebResponse response = req.GetResponse() as HttpWebResponse)
                 {
                     if (response.StatusCode == HttpStatusCode.Created)
                     {
